@@ -467,8 +467,8 @@ namespace wmiMFGTool
         }
 
         /// <summary>
-        /// Called on every scan, so it rereads the battery and deletes the run flag each time;
-        /// BatteryCycleTest recreates that flag only once, before the loop starts.
+        /// Called on every scan, so it rereads the battery and clears the done flag each time; the
+        /// run flag that BatteryCycleTest writes once, before the loop, stays until the test is done.
         /// </summary>
         public void initilizeTest(byte batIndex)
         {
@@ -476,11 +476,6 @@ namespace wmiMFGTool
             if (File.Exists(doneFile))
             {
                 File.Delete(doneFile);
-            }
-
-            if (File.Exists(runFile))
-            {
-                File.Delete(runFile);
             }
 
             // A new control file always starts at CHARGING1; an existing file is left alone, which

@@ -20,8 +20,8 @@ namespace wmiMFGTool
 
             if (args.Length > 0)
             {
-                // Only the first argument is looked at; unknown switches print nothing and the
-                // exit code is always 0.
+                // The first argument picks the job; /BATTERYCYCLE and /SETWARRANTY also read the
+                // second. Unknown switches print nothing and the exit code is always 0.
                 if (args[0].ToUpper().Equals("/GETWIRELESS", StringComparison.CurrentCultureIgnoreCase))
                 {
                     Console.WriteLine("Wireless Devices state");                    
@@ -40,6 +40,60 @@ namespace wmiMFGTool
                     Wireless.setWirelessDevice(1);
 
                 }
+                else if (args[0].ToUpper().Equals("/BATTERYCYCLE", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    byte batIndex = (args.Length > 1) ? Convert.ToByte(args[1]) : (byte)0;
+                    Console.WriteLine("Running battery cycle test on battery " + batIndex);
+                    bc.BatteryCycleTest(batIndex);
+
+                }
+                else if (args[0].ToUpper().Equals("/GETBATTERYSTATE", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    Console.WriteLine("Batteries state");
+                    bc.getBatteriesState();
+
+                }
+                else if (args[0].ToUpper().Equals("/GETPOWERSTATE", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    Console.WriteLine("System power state");
+                    bc.SystemPowerState();
+
+                }
+                else if (args[0].ToUpper().Equals("/TEMPUPDATE", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    Console.WriteLine("Triggering temperature update");
+                    bc.triggerTemperatureUpdate();
+
+                }
+                else if (args[0].ToUpper().Equals("/GETWARRANTY", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    Console.WriteLine("Warranty start date : " + Warranty.getWarrantyDate());
+
+                }
+                else if (args[0].ToUpper().Equals("/SETWARRANTY", StringComparison.CurrentCultureIgnoreCase) && args.Length > 1)
+                {
+                    Console.WriteLine("Setting warranty start date");
+                    Warranty.setWarrantyDate(args[1]);
+
+                }
+                else if (args[0].ToUpper().Equals("/SIMSECURITYON", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    Console.WriteLine("Setting SIM security on");
+                    SIM_WWAN.setSIMSecurity(1);
+
+                }
+                else if (args[0].ToUpper().Equals("/SIMSECURITYOFF", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    Console.WriteLine("Setting SIM security off");
+                    SIM_WWAN.setSIMSecurity(0);
+
+                }
+                else if (args[0].ToUpper().Equals("/SMARTADAPTER", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    Console.WriteLine("Smart Adapter state");
+                    smartAdapter.getSmartAdapterStatus();
+
+                }
              
             }
             else
@@ -48,6 +102,15 @@ namespace wmiMFGTool
                 Console.WriteLine("Usage : wmiMFGTool.exe /GETWIRELESS");
                 Console.WriteLine("Usage : wmiMFGTool.exe /ALLWLOFF");
                 Console.WriteLine("Usage : wmiMFGTool.exe /ALLWLON");
+                Console.WriteLine("Usage : wmiMFGTool.exe /BATTERYCYCLE [n]");
+                Console.WriteLine("Usage : wmiMFGTool.exe /GETBATTERYSTATE");
+                Console.WriteLine("Usage : wmiMFGTool.exe /GETPOWERSTATE");
+                Console.WriteLine("Usage : wmiMFGTool.exe /TEMPUPDATE");
+                Console.WriteLine("Usage : wmiMFGTool.exe /GETWARRANTY");
+                Console.WriteLine("Usage : wmiMFGTool.exe /SETWARRANTY date");
+                Console.WriteLine("Usage : wmiMFGTool.exe /SIMSECURITYON");
+                Console.WriteLine("Usage : wmiMFGTool.exe /SIMSECURITYOFF");
+                Console.WriteLine("Usage : wmiMFGTool.exe /SMARTADAPTER");
             }
             
             return (0);

@@ -122,7 +122,7 @@ namespace IXVEVO.DALVITIX.WMI
                                         new PvtCmdType(PvtReadTypes[33].name,  4,    0),
                                         new PvtCmdType(PvtReadTypes[34].name,  4,    0),
                                         new PvtCmdType(PvtReadTypes[35].name,  4,    0),
-                                        new PvtCmdType(PvtReadTypes[36].name,  2,    0),
+                                        new PvtCmdType(PvtReadTypes[36].name,  4,    0),
         };
         /// <summary>
         /// Entries 04, 06 and 15 hold placeholders so later entries keep their index equal to their

@@ -21,7 +21,7 @@ namespace BiosQuery
                 Console.WriteLine("BIOS Version : " + version);
             }
             else
-                Console.WriteLine("No SMBIOS table");
+                Console.WriteLine("No BIOS vendor and version in SMBIOS");
 
             if (args.Length < 2)
             {

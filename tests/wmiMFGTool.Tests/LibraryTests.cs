@@ -12,8 +12,9 @@ namespace wmiMFGTool.Tests
         [Fact]
         public void SmbiosLookups_PickTheNumberedStringAndTheGivenInstance()
         {
-            // Type 0 with strings 1 and 3 at offsets 4 and 5, two type 2 structures, the end structure.
-            Device.Write("SMBIOS=00-06-00-00-01-03-4F-6E-65-00-54-77-6F-00-54-68-72-65-65-00-00-"
+            // Type 0 with strings 1 and 3 at offsets 4 and 5 and none (0) at 6, two type 2
+            // structures, the end structure.
+            Device.Write("SMBIOS=00-07-00-00-01-03-00-4F-6E-65-00-54-77-6F-00-54-68-72-65-65-00-00-"
                        + "02-05-01-00-AA-00-00-02-05-02-00-BB-00-00-7F-04-03-00-00-00");
             string first = "", third = "";
             byte second = 0;
@@ -24,6 +25,7 @@ namespace wmiMFGTool.Tests
             Assert.Equal("Three", third);
             Assert.Equal(0xBB, second);
             Assert.False(SMBios.GetByte(2, 2, 4, ref second));
+            Assert.False(SMBios.GetString(0, 0, 6, ref first));
         }
 
         [Theory]

@@ -119,8 +119,10 @@ namespace IXVEVO.DALVITIX.WMI
                         {
                             // The byte at Offset is a 1-based string number; strings follow the
                             // formatted area, each ending in a zero byte. For number 3 the loop
-                            // skips two strings.
+                            // skips two strings, and number 0 means that no string is present.
                             int Count = data[index+Offset];
+                            if (Count == 0)
+                                return (false);
                             int lth;
                             for (index += data[index+1], lth = 1; lth < Count; lth++)
                             {
@@ -128,7 +130,7 @@ namespace IXVEVO.DALVITIX.WMI
                                     index++;
                                 index++;
                             }
-                            // A string number of 0 or 1 leaves index at the first string.
+                            // A string number of 1 leaves index at the first string.
                             lth = 0;
                             while (data[index+lth] != 0)
                                 lth++;

@@ -107,8 +107,8 @@ namespace wmiMFGTool
 
         /// <summary>
         /// Reads the 0x1B device info first, then writes it back with bytes 2 and 3 replaced. Bytes
-        /// 0 and 1 of the write are copied from the read reply, so the read must come first. off_on
-        /// goes into byte 3 as given.
+        /// 0 and 1 of the write are copied from the read reply, so the read must come first and
+        /// pass; a failed read is printed and nothing is written. off_on goes into byte 3 as given.
         /// </summary>
         public static void setWirelessDevice(byte off_on)
         {
@@ -127,7 +127,7 @@ namespace wmiMFGTool
             outData = new Byte[PrivateWMI.PvtReadTypes[CmdType].outsize];
             UInt32 hr = WMIDevice.ExecuteMethod(Command, CmdType, inData, ref outData, out strError);
 
-            if (hr != 0)
+            if ((hr != 0) || (String.Compare(strError, "PASS") != 0))
             {
                 String strErrorstr = WMIDevice.GetErrorCode(hr);
 
@@ -135,6 +135,7 @@ namespace wmiMFGTool
                                     "  InData:" + BitConverter.ToString(inData, 0, inData.Length) +  
                                     "  OutData:" + BitConverter.ToString(outData, 0, outData.Length) +  
                                     "  Error:" + strErrorstr);
+                return;
             }
             else
             {
@@ -153,8 +154,7 @@ namespace wmiMFGTool
 
             if (Program.DEBUG)
                 Console.WriteLine("Command: 1 " + inData.Length + " ---- " + writeOutData.Length);
-            // Bytes 0 and 1 are echoed from the read reply. If the read returned an error, this
-            // copies whatever outData holds.
+            // Bytes 0 and 1 are echoed from the read reply.
             inData[0] = outData[0];
             inData[1] = outData[1];
             inData[2] = 0xFE;

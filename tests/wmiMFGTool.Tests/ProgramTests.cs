@@ -85,6 +85,14 @@ namespace wmiMFGTool.Tests
         }
 
         [Fact]
+        public void AllWireless_WritesNothingAfterAFailedRead()
+        {
+            Device.Write(Smbios("01"), "1.1B=!35");
+            Assert.Contains("Error:35h", Device.Run("/ALLWLOFF"));
+            Assert.Null(Device.Stored("2.1B"));
+        }
+
+        [Fact]
         public void SetWarranty_SendsTheDateAsAscii()
         {
             Device.Write();

@@ -77,10 +77,7 @@ namespace wmiMFGTool
             {
                 String Error;
                 Error = hpWMI.GetErrorCode(err);
-                if (Program.DEBUG)
-                {
-                    Console.WriteLine("Command:" + bWrite + "  Command Type:" + bType + "  InData:" + System.Text.Encoding.ASCII.GetString(sendBuf) + "  OutData:" + System.Text.Encoding.ASCII.GetString(readBuf) + "  Error:" + Error);
-                }
+                Console.WriteLine("Command:" + bWrite + "  Command Type:" + bType + "  InData:" + System.Text.Encoding.ASCII.GetString(sendBuf) + "  OutData:" + System.Text.Encoding.ASCII.GetString(readBuf) + "  Error:" + Error);
                
             }
         }

@@ -101,6 +101,14 @@ namespace wmiMFGTool.Tests
         }
 
         [Fact]
+        public void SetWarranty_PrintsAFailedWriteWithDebugOff()
+        {
+            Device.Write("2.10=!35");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(Device.Folder, "wmimfgtool.ini"), "DEBUG=false");
+            Assert.Contains("Error:35h", Device.Run("/SETWARRANTY", "20261214"));
+        }
+
+        [Fact]
         public void GetWarranty_PrintsTheDevicesDate()
         {
             Device.Write("1.10=32-30-32-36-30-31-31-35");

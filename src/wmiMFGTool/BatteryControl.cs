@@ -398,8 +398,7 @@ namespace wmiMFGTool
                 String[] split = null;
                 String Key;
 
-                // The reader is not disposed, so the setup file stays open until finalization.
-                StreamReader reader = new StreamReader(Program.setupFile);
+                using (StreamReader reader = new StreamReader(Program.setupFile))
                 while ((Key = reader.ReadLine()) != null)
                 {
                     if (Key.Length < 2) continue;

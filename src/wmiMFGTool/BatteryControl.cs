@@ -28,7 +28,7 @@ namespace wmiMFGTool
         {
             /// <summary>
             /// These values go through setSystemPowerState, which sends them as a battery state for
-            /// index 99; some callers pass 0 and 1 as literals instead of these names.
+            /// index 99.
             /// </summary>
             ON_AC = 0,
             ON_DC = 1,
@@ -110,7 +110,7 @@ namespace wmiMFGTool
         public void triggerTemperatureUpdate()
         {
             PrivateWMI wmiNode = new PrivateWMI();
-            uint cmd = 2;
+            uint cmd = (uint)PrivateWMI.Cmd.Write;
             uint cmdType = 36;
             // Buffer sizes come from the command type table, so the input must hold at least the
             // four bytes set below.
@@ -148,7 +148,7 @@ namespace wmiMFGTool
         public void getBatteriesState()
         {
             PrivateWMI wmiNode = new PrivateWMI();
-            uint cmd = 1;
+            uint cmd = (uint)PrivateWMI.Cmd.Read;
             uint cmdType = 31;
             byte[] inData = new byte[PrivateWMI.PvtReadTypes[cmdType].insize];
             byte[] outData = new byte[PrivateWMI.PvtReadTypes[cmdType].outsize];
@@ -161,11 +161,11 @@ namespace wmiMFGTool
                     Console.WriteLine("Battery Status - Raw Data : " + BitConverter.ToString(outData, 0, outData.Length));
                 for (int cnt = 0; cnt < 2; cnt++)
                 {
-                    if (outData[cnt].Equals(0))
+                    if (outData[cnt].Equals((byte)SetBattery.Reset))
                         Console.WriteLine("Battery " + cnt + " - Reset");
-                    else if (outData[cnt].Equals(1))
+                    else if (outData[cnt].Equals((byte)SetBattery.Charging))
                         Console.WriteLine("Battery " + cnt + " - Charging");
-                    else if (outData[cnt].Equals(2))
+                    else if (outData[cnt].Equals((byte)SetBattery.Discharging))
                         Console.WriteLine("Battery " + cnt + " - Discharging");
                     else if (outData[cnt].Equals(255))
                         Console.WriteLine("Battery " + cnt + " - Not Detected");
@@ -223,7 +223,7 @@ namespace wmiMFGTool
         public void setBatteryState(byte BatteryNumber, byte State)
         {
             PrivateWMI wmiNode = new PrivateWMI();
-            uint cmd = 2;
+            uint cmd = (uint)PrivateWMI.Cmd.Write;
             uint cmdType = 31;
             byte[] inData = new byte[PrivateWMI.PvtWriteTypes[cmdType].insize];
             byte[] outData = new byte[PrivateWMI.PvtWriteTypes[cmdType].outsize];
@@ -258,7 +258,7 @@ namespace wmiMFGTool
         public void getBatteryInfo(int BatteryIndex)
         {
             PrivateWMI wmiNode = new PrivateWMI();
-            uint cmd = 1;
+            uint cmd = (uint)PrivateWMI.Cmd.Read;
             uint cmdType = 7;
             byte[] inData = new byte[PrivateWMI.PvtReadTypes[cmdType].insize];
             byte[] outData = new byte[PrivateWMI.PvtReadTypes[cmdType].outsize];
@@ -648,7 +648,7 @@ namespace wmiMFGTool
                 {
                     if (Program.DEBUG)
                         Console.WriteLine("//IF STATE=DISCHARGING1 or CHARGING2 or DISCHARGING2   AND Charge > 60% ");
-                    setSystemPowerState(1);
+                    setSystemPowerState((byte)SetSystem.ON_DC);
                     setBatteryState(BatteryIndex, (byte)SetBattery.Discharging);
                     SetTestStatus(TestStatesPartial[3]);
                     return;
@@ -676,7 +676,7 @@ namespace wmiMFGTool
 
             if (BatteryTestState.Equals(TestStatesFull[0]) && BatteryCharge >= upperChargeLevel)
             {
-                setSystemPowerState(1);
+                setSystemPowerState((byte)SetSystem.ON_DC);
                 setBatteryState(BatteryIndex, (byte)SetBattery.Discharging);
                 SetTestStatus(TestStatesFull[1]);
                 return;
@@ -684,7 +684,7 @@ namespace wmiMFGTool
 
             if (BatteryTestState.Equals(TestStatesFull[1]) && BatteryCharge > lowerChargeLevel)
             {
-                setSystemPowerState(1);
+                setSystemPowerState((byte)SetSystem.ON_DC);
                 setBatteryState(BatteryIndex, (byte)SetBattery.Discharging);
                 SetTestStatus(TestStatesFull[1]);
                 return;
@@ -692,7 +692,7 @@ namespace wmiMFGTool
 
             if (BatteryTestState.Equals(TestStatesFull[1]) && BatteryCharge <= lowerChargeLevel)
             {
-                setSystemPowerState(0);
+                setSystemPowerState((byte)SetSystem.ON_AC);
                 setBatteryState(BatteryIndex, (byte)SetBattery.Charging);
                 SetTestStatus(TestStatesFull[2]);
                 return;
@@ -702,7 +702,7 @@ namespace wmiMFGTool
             // 60, and the check after it catches overshoot above the upper park value.
             if (BatteryTestState.Equals(TestStatesFull[2]) && BatteryCharge < lowerParkValue)
             {
-                setSystemPowerState(0);
+                setSystemPowerState((byte)SetSystem.ON_AC);
                 setBatteryState(BatteryIndex, (byte)SetBattery.Charging);
                 SetTestStatus(TestStatesFull[2]);
                 return;
@@ -711,7 +711,7 @@ namespace wmiMFGTool
             // Inclusive band, so with the defaults any charge from 40 through 60 ends the test.
             if ((BatteryTestState.Equals(TestStatesFull[2]) || BatteryTestState.Equals(TestStatesFull[3]) || BatteryTestState.Equals(TestStatesFull[4])) && BatteryCharge >= lowerParkValue && BatteryCharge <= upperParkValue)
             {
-                setSystemPowerState(0);
+                setSystemPowerState((byte)SetSystem.ON_AC);
                 setBatteryState(99, (byte)SetBattery.Discharging);
                 SetTestStatus(TestStatesFull[5]);
                 return;
@@ -719,7 +719,7 @@ namespace wmiMFGTool
 
             if (BatteryTestState.Equals(TestStatesFull[2]) && BatteryCharge > upperParkValue)
             {
-                setSystemPowerState(1);
+                setSystemPowerState((byte)SetSystem.ON_DC);
                 setBatteryState(BatteryIndex, (byte)SetBattery.Discharging);
                 SetTestStatus(TestStatesFull[3]);
                 return;
@@ -727,7 +727,7 @@ namespace wmiMFGTool
 
             if (BatteryTestState.Equals(TestStatesFull[3]) && BatteryCharge > upperParkValue)
             {
-                setSystemPowerState(1);
+                setSystemPowerState((byte)SetSystem.ON_DC);
                 setBatteryState(BatteryIndex, (byte)SetBattery.Discharging);
                 SetTestStatus(TestStatesFull[3]);
                 return;
@@ -735,7 +735,7 @@ namespace wmiMFGTool
 
             if (BatteryTestState.Equals(TestStatesFull[3]) && BatteryCharge < lowerParkValue)
             {
-                setSystemPowerState(0);
+                setSystemPowerState((byte)SetSystem.ON_AC);
                 setBatteryState(BatteryIndex, (byte)SetBattery.Charging);
                 SetTestStatus(TestStatesFull[4]);
                 return;

@@ -49,7 +49,7 @@ namespace wmiMFGTool
                     Byte[] inData = new Byte[PrivateWMI.PvtReadTypes[(UInt32)ReadWriteType.FeaturesReporting_0D].insize];
                     Byte[] outData = new Byte[PrivateWMI.PvtReadTypes[(UInt32)ReadWriteType.FeaturesReporting_0D].outsize];
 
-                    UInt32 hr = WMIDevice.ExecuteMethod(1, (UInt32)ReadWriteType.FeaturesReporting_0D, inData, ref outData, out strError);
+                    UInt32 hr = WMIDevice.ExecuteMethod((UInt32)PrivateWMI.Cmd.Read, (UInt32)ReadWriteType.FeaturesReporting_0D, inData, ref outData, out strError);
 
 
                     if ((hr == 0) && (String.Compare(strError, "PASS") == 0))
@@ -121,7 +121,7 @@ namespace wmiMFGTool
             String strError;
 
             
-            Command = 1;
+            Command = (uint)PrivateWMI.Cmd.Read;
             CmdType = (uint)ReadWriteType.WirelessDeviceInfo_1B;
             inData = new Byte[PrivateWMI.PvtReadTypes[CmdType].insize];
             outData = new Byte[PrivateWMI.PvtReadTypes[CmdType].outsize];
@@ -148,7 +148,7 @@ namespace wmiMFGTool
 
             // The write reuses command type 0x1B, but its buffer sizes come from the write table,
             // not the read table. The write input must be at least 4 bytes long.
-            Command = 2;
+            Command = (uint)PrivateWMI.Cmd.Write;
             inData = new Byte[PrivateWMI.PvtWriteTypes[CmdType].insize];
             Byte[] writeOutData = new Byte[PrivateWMI.PvtWriteTypes[CmdType].outsize];
 
@@ -248,7 +248,7 @@ namespace wmiMFGTool
                     inData = new Byte[PrivateWMI.PvtReadTypes[(UInt32)ReadWriteType.WirelessStatus_05].insize];
                     outData = new Byte[PrivateWMI.PvtReadTypes[(UInt32)ReadWriteType.WirelessStatus_05].outsize];
 
-                    hr = WMIDevice.ExecuteMethod(1, (UInt32)ReadWriteType.WirelessStatus_05, inData, ref outData, out strError);
+                    hr = WMIDevice.ExecuteMethod((UInt32)PrivateWMI.Cmd.Read, (UInt32)ReadWriteType.WirelessStatus_05, inData, ref outData, out strError);
 
                     if ((hr == 0) && (String.Compare(strError, "PASS") == 0))
                     {
@@ -285,7 +285,7 @@ namespace wmiMFGTool
                     inData = new Byte[PrivateWMI.PvtReadTypes[(UInt32)ReadWriteType.WirelessDeviceInfo_1B].insize];
                     outData = new Byte[PrivateWMI.PvtReadTypes[(UInt32)ReadWriteType.WirelessDeviceInfo_1B].outsize];
 
-                    hr = WMIDevice.ExecuteMethod(1, (UInt32)ReadWriteType.WirelessDeviceInfo_1B, inData, ref outData, out strError);
+                    hr = WMIDevice.ExecuteMethod((UInt32)PrivateWMI.Cmd.Read, (UInt32)ReadWriteType.WirelessDeviceInfo_1B, inData, ref outData, out strError);
 
                     if ((hr == 0) && (String.Compare(strError, "PASS") == 0))
                     {

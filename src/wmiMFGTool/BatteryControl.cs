@@ -393,8 +393,7 @@ namespace wmiMFGTool
         {
             if (File.Exists(Program.setupFile))
             {
-                String delimStr = "=";
-                char[] delimiter = delimStr.ToCharArray();
+                char[] delimiter = { '=' };
                 String[] split = null;
                 String Key;
 

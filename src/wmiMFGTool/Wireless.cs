@@ -54,7 +54,7 @@ namespace wmiMFGTool
 
                     if ((hr == 0) && (String.Compare(strError, "PASS") == 0))
                     {
-                        _bios2009 = ((outData[0] & BIOS2009Flag) != 0) ? true : false;
+                        _bios2009 = (outData[0] & BIOS2009Flag) != 0;
                     }
                     else
                     {
@@ -342,7 +342,7 @@ namespace wmiMFGTool
                     {
                         byte support = 0;
                         if (SMBios.GetByte(0, 0, 14, ref support))
-                            _newWLCmdSupported = ((support & 0x01) != 0) ? true : false;
+                            _newWLCmdSupported = (support & 0x01) != 0;
                         else
                             _newWLCmdSupported = false;
                     }
